@@ -96,9 +96,8 @@ namespace Pelrinex {
       foreach (string aamvaKey in new string[] { "MailingJurisdictionCode", "MailingPostalCode", "MailingCity", "MailingAddress" } ) {
         string val = aamva.GetAnyValue(aamvaKey);
         if (!string.IsNullOrEmpty(val)) {
-          // Each part starts with ", ", so a non-empty Address always begins with ", ", and the
-          // order is jurisdiction, postal code, city, street.
-          cc.Address += string.Format(", {0}", val);
+          // Parts are joined by ", " in the order jurisdiction, postal code, city, street.
+          cc.Address = string.IsNullOrEmpty(cc.Address) ? val : string.Format("{0}, {1}", cc.Address, val);
         }
       }
     }

@@ -8,7 +8,6 @@ using Microsoft.Practices.CompositeUI.Utility;
 using Microsoft.Practices.CompositeUI.SmartParts;
 using System.IO;
 
-using Shared;
 using log4net;
 
 using Pelrinex.Data;

@@ -6,7 +6,6 @@ using Microsoft.Practices.CompositeUI.EventBroker;
 using Microsoft.Practices.CompositeUI.Utility;
 using Microsoft.Practices.CompositeUI.SmartParts;
 
-using Shared;
 using log4net;
 using Pelrinex.Data;
 using Pelrinex.Properties;

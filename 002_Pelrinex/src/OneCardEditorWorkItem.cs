@@ -11,7 +11,6 @@ using Microsoft.Practices.CompositeUI.Utility;
 using Microsoft.Practices.CompositeUI.UIElements;
 using Microsoft.Practices.CompositeUI.Commands;
 
-using Shared;
 
 using log4net;
 using Pelrinex.Data;

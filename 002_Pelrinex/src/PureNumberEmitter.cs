@@ -6,14 +6,12 @@ using System.Windows.Forms;
 using Microsoft.Practices.CompositeUI.EventBroker;
 using Microsoft.Practices.CompositeUI.Utility;
 
-using Shared.Classes;
 using System.IO.Ports;
 using log4net;
 using Pelrinex.Data;
 using System.Data.DLinq;
 using System.Linq;
 using System.Linq.Expressions;
-using Pelrinex.Classes;
 using Pelrinex.Properties;
 
 #endregion
@@ -38,7 +36,7 @@ namespace Pelrinex {
 		/// </summary>
 		[EventSubscription("ParserType:PureNumberEmitter")]
 		public void CreateClubCard(object sender, MessageEventArgs<string, Card> e) {
-			string id = cfg.ComputeHash ? Pelrinex.Data.Card.ComputeHash(e.First) : e.First;
+			string id = cfg.ComputeHash ? Card.ComputeHash(e.First) : e.First;
 			ClubCard cc = sm.Find<ClubCard>(id);
 			// An unknown card is returned as invalid and is not stored.
 			if (cc == null) {

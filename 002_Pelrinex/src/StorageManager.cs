@@ -5,7 +5,7 @@ using Microsoft.Practices.CompositeUI;
 
 using Pelrinex.Data;
 
-namespace Pelrinex
+namespace Pelrinex.Data
 {
     [Service(typeof(IServiceProvider))]
     internal class StorageManager

@@ -104,9 +104,9 @@ namespace Pelrinex.MagneticStripe
 
         private void ParseCity()
         {
-            // The city is the word run right after the two-character jurisdiction. It must be
-            // followed directly by "^", and the track must end with "?".
-            Match match = Regex.Match(_track1, "^%\\w{2}(\\w+)\\^.*\\?$");
+            // The city is the run up to the first "^" right after the two-character jurisdiction,
+            // and the track must end with "?".
+            Match match = Regex.Match(_track1, "^%\\w{2}([^\\^]+)\\^.*\\?$");
             if (match.Success)
             {
                 // collapses all spaces and non-words to a single space char
@@ -170,9 +170,7 @@ namespace Pelrinex.MagneticStripe
                 // FORMAT: LNAME$FNAME
                 string name = match.Groups[1].Value.Trim();
                 // collapses all spaces and non-words to a single space char
-                name = Regex.Replace(name, "[\\W\\s]", " ");
-                // Each non-word character becomes its own space, and runs are not merged, so
-                // "DOE,$JOHN" gives "DOE  JOHN".
+                name = Regex.Replace(name, "[\\W\\s]+", " ");
                 _fields.Add("Name", name);
             }
         }

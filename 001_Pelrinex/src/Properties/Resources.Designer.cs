@@ -87,11 +87,56 @@ namespace Pelrinex.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to This card is not stored. Add it?.
+        /// </summary>
+        internal static string AddCardMessage {
+            get {
+                return ResourceManager.GetString("AddCardMessage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Card expired.
+        /// </summary>
+        internal static string CardExpired {
+            get {
+                return ResourceManager.GetString("CardExpired", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Card inactive.
+        /// </summary>
+        internal static string CardInactive {
+            get {
+                return ResourceManager.GetString("CardInactive", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Card not found.
+        /// </summary>
+        internal static string CardNotFound {
+            get {
+                return ResourceManager.GetString("CardNotFound", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized resource of type System.String.
         /// </summary>
         internal static string ComplianceIndicatorNotFound {
             get {
                 return ResourceManager.GetString("ComplianceIndicatorNotFound", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The demo version stores no more than 50 cards..
+        /// </summary>
+        internal static string DemoLimit {
+            get {
+                return ResourceManager.GetString("DemoLimit", resourceCulture);
             }
         }
         
@@ -105,11 +150,38 @@ namespace Pelrinex.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Error.
+        /// </summary>
+        internal static string Error {
+            get {
+                return ResourceManager.GetString("Error", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Text files (*.txt)|*.txt|CSV files (*.csv)|*.csv|HTML files (*.html)|*.html.
+        /// </summary>
+        internal static string ExtFilter {
+            get {
+                return ResourceManager.GetString("ExtFilter", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized resource of type System.String.
         /// </summary>
         internal static string Female {
             get {
                 return ResourceManager.GetString("Female", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Administrator rights are needed to create the card database..
+        /// </summary>
+        internal static string InsufficientPrivileges {
+            get {
+                return ResourceManager.GetString("InsufficientPrivileges", resourceCulture);
             }
         }
         

@@ -1,4 +1,3 @@
-using DxCaptureLib;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;

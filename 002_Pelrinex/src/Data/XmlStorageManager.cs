@@ -128,10 +128,10 @@ namespace Pelrinex.Data
             {
                 _deletedRows.Clear();
             }
-            // HasChanges is false directly after AcceptChanges, so the Save below is reached only
-            // if changes arise in between.
+            // HasChanges is asked before AcceptChanges clears it, so pending changes are written.
+            bool changed = storage.HasChanges();
             storage.AcceptChanges();
-            if (storage.HasChanges())
+            if (changed)
                 Save();
         }
 
@@ -281,7 +281,7 @@ namespace Pelrinex.Data
 
             foreach (ClubCardStorageDataSet.CardsLogRow logRow in logRows)
             {
-                ClubCardLogEntity row = new Pelrinex.ClubCardLogRow(logRow);
+                ClubCardLogEntity row = new ClubCardLogRow(logRow);
                 yield return row;
             }
         }
