@@ -58,6 +58,9 @@ namespace Pelrinex
 						_imageArray = ms.ToArray();
 					}
 				}
+				form.Dispose();
+				// Lets the window go before the caller unloads this AppDomain.
+				Application.DoEvents();
 				return result;
 			}
 		}

@@ -13,6 +13,17 @@ namespace Pelrinex.Properties {
             return defaultInstance;
         }
         
+        /// <summary>
+        ///   Mono saves a setting still at its default as an empty value; setting each one again
+        ///   has it saved as it is.
+        /// </summary>
+        protected override void OnSettingsSaving(object sender, global::System.ComponentModel.CancelEventArgs e) {
+            foreach (global::System.Configuration.SettingsProperty property in this.Properties) {
+                this[property.Name] = this[property.Name];
+            }
+            base.OnSettingsSaving(sender, e);
+        }
+        
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("")]
         public string ReadingDevice {
