@@ -84,6 +84,7 @@ namespace Pelrinex.VeriScan
                 ListViewItem row = new ListViewItem(new string[] {
                     card.LastAccess.ToString(), card.ToString(), card.Valid.ToString(), card.SystemMessage });
                 row.ForeColor = card.SystemMessageColor;
+                row.Tag = card;
                 list.Items.Add(row);
             }
             list.EndUpdate();
