@@ -32,6 +32,11 @@ namespace Pelrinex
             grid.ReadOnly = true;
             grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             grid.ClipboardCopyMode = DataGridViewClipboardCopyMode.EnableWithAutoHeaderText;
+            grid.DataBindingComplete += delegate
+            {
+                if (grid.Columns.Contains("ClubCardTable"))
+                    grid.Columns["ClubCardTable"].Visible = false;
+            };
 
             FlowLayoutPanel buttons = new FlowLayoutPanel();
             buttons.Dock = DockStyle.Top;
@@ -69,8 +74,6 @@ namespace Pelrinex
                 ? sm.ClubCardLogTable(from.Value.Date, to.Value.Date.AddDays(1).AddSeconds(-1))
                 : sm.ClubCardLogTable();
             grid.DataSource = new List<ClubCardLogEntity>(entries);
-            if (grid.Columns.Contains("ClubCardTable"))
-                grid.Columns["ClubCardTable"].Visible = false;
         }
 
         [EventSubscription("LogUpdated", Thread = ThreadOption.UserInterface)]

@@ -23,6 +23,7 @@ namespace Pelrinex
         [CreateNew]
         public PelrinexController Controller
         {
+            get { return controller; }
             set { controller = value; }
         }
 

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Practices.CompositeUI.EventBroker;
@@ -42,6 +44,7 @@ namespace Pelrinex.Tests
             sm.AcceptChanges();
             PelrinexWorkItem root = new PelrinexWorkItem();
             root.Run();
+            root.Shell.Show();
             return root;
         }
 
@@ -90,28 +93,34 @@ namespace Pelrinex.Tests
         }
 
         /// <summary>
-        /// Answers each dialog that opens next, in order, with the given action.
+        /// Answers each dialog that opens next, in order, with the given action; a dialog opened
+        /// by an answer is answered by the next one.
         /// </summary>
         internal static void Answer(params Action<Form>[] answers)
         {
-            Queue<Action<Form>> queue = new Queue<Action<Form>>(answers);
-            HashSet<Form> seen = new HashSet<Form>();
+            if (answers.Length == 0)
+                return;
+            List<Form> open = Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList();
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
             timer.Interval = 50;
             timer.Tick += delegate
             {
-                foreach (Form form in Application.OpenForms)
-                {
-                    if (form.Modal && form.Visible && seen.Add(form))
-                    {
-                        queue.Dequeue()(form);
-                        if (queue.Count == 0)
-                            timer.Dispose();
-                        return;
-                    }
-                }
+                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible && !open.Contains(f));
+                if (form == null)
+                    return;
+                timer.Dispose();
+                Answer(answers.Skip(1).ToArray());
+                answers[0](form);
             };
             timer.Start();
+        }
+
+        /// <summary>
+        /// The text of a message box (Mono keeps it in a field, not in a label).
+        /// </summary>
+        internal static string MessageText(Form box)
+        {
+            return (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
         }
 
         internal static void Click(Control form, string text)
