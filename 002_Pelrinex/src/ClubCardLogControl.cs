@@ -31,7 +31,7 @@ namespace Pelrinex
             grid.AllowUserToAddRows = false;
             grid.ReadOnly = true;
             grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-            grid.ClipboardCopyMode = DataGridViewClipboardCopyMode.EnableWithAutoHeaderText;
+            grid.ClipboardCopyMode = DataGridViewClipboardCopyMode.EnableAlwaysIncludeHeaderText;
             grid.DataBindingComplete += delegate
             {
                 if (grid.Columns.Contains("ClubCardTable"))
@@ -74,6 +74,13 @@ namespace Pelrinex
                 ? sm.ClubCardLogTable(from.Value.Date, to.Value.Date.AddDays(1).AddSeconds(-1))
                 : sm.ClubCardLogTable();
             grid.DataSource = new List<ClubCardLogEntity>(entries);
+        }
+
+        protected override void OnVisibleChanged(EventArgs e)
+        {
+            if (Visible)
+                ShowLog(period);
+            base.OnVisibleChanged(e);
         }
 
         [EventSubscription("LogUpdated", Thread = ThreadOption.UserInterface)]
