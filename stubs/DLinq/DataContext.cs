@@ -67,50 +67,47 @@ namespace System.Data.DLinq
 	}
 
 	/// <summary>
-	/// The in-memory database of one connection string: one list of rows per entity type.
+	/// The in-memory database of one connection string: per entity type, its rows as column values.
 	/// </summary>
 	internal class MemoryDatabase
 	{
 		static Dictionary<string, MemoryDatabase> _all = new Dictionary<string, MemoryDatabase>();
 
 		public bool Exists;
-		public Dictionary<Type, List<object>> Rows = new Dictionary<Type, List<object>>();
+		Dictionary<Type, List<Dictionary<string, object>>> _rows = new Dictionary<Type, List<Dictionary<string, object>>>();
 
 		public static MemoryDatabase Get(string connectionString)
 		{
-			string key = connectionString ?? "";
 			lock (_all)
 			{
 				MemoryDatabase db;
-				if (!_all.TryGetValue(key, out db))
-				{
-					db = new MemoryDatabase();
-					_all[key] = db;
-				}
+				if (!_all.TryGetValue(connectionString ?? "", out db))
+					_all[connectionString ?? ""] = db = new MemoryDatabase();
 				return db;
 			}
 		}
 
-		public List<object> RowsOf(Type type)
+		public List<Dictionary<string, object>> RowsOf(Type type)
 		{
-			List<object> rows;
-			if (!Rows.TryGetValue(type, out rows))
-			{
-				rows = new List<object>();
-				Rows[type] = rows;
-			}
+			List<Dictionary<string, object>> rows;
+			if (!_rows.TryGetValue(type, out rows))
+				_rows[type] = rows = new List<Dictionary<string, object>>();
 			return rows;
 		}
 	}
 
+	/// <summary>
+	/// Reads the rows of its tables into entities of its own, one per row (identity map), and
+	/// writes the changes of those entities, its adds and its removes back on SubmitChanges.
+	/// </summary>
 	public class DataContext
 	{
 		readonly string _connectionString;
 		readonly MemoryDatabase _db;
 		DbConnection _connection;
-		// Pending changes of this context, each row with the entity type of its table.
-		internal List<KeyValuePair<Type, object>> PendingAdds = new List<KeyValuePair<Type, object>>();
-		internal List<KeyValuePair<Type, object>> PendingRemoves = new List<KeyValuePair<Type, object>>();
+		readonly Dictionary<Type, Dictionary<object, object>> _identity = new Dictionary<Type, Dictionary<object, object>>();
+		readonly List<KeyValuePair<Type, object>> _adds = new List<KeyValuePair<Type, object>>();
+		readonly List<KeyValuePair<Type, object>> _removes = new List<KeyValuePair<Type, object>>();
 
 		public DataContext(string connectionString)
 		{
@@ -124,8 +121,6 @@ namespace System.Data.DLinq
 						null, new object[] { this }, null));
 			}
 		}
-
-		internal MemoryDatabase Database { get { return _db; } }
 
 		public DbConnection Connection
 		{
@@ -147,6 +142,22 @@ namespace System.Data.DLinq
 			lock (_db) _db.Exists = true;
 		}
 
+		internal void Pending(bool add, Type type, object entity)
+		{
+			lock (_db)
+				(add ? _adds : _removes).Add(new KeyValuePair<Type, object>(type, entity));
+		}
+
+		internal List<T> Read<T>()
+		{
+			List<T> result = new List<T>();
+			lock (_db)
+				if (_db.Exists)
+					foreach (Dictionary<string, object> row in _db.RowsOf(typeof(T)))
+						result.Add((T) Materialize(typeof(T), row));
+			return result;
+		}
+
 		public void SubmitChanges()
 		{
 			SubmitChanges(ConflictMode.FailOnFirstConflict);
@@ -158,19 +169,31 @@ namespace System.Data.DLinq
 			{
 				if (!_db.Exists)
 					throw new InvalidOperationException("The database does not exist.");
-				foreach (KeyValuePair<Type, object> change in PendingRemoves)
-					_db.RowsOf(change.Key).Remove(change.Value);
-				foreach (KeyValuePair<Type, object> change in PendingAdds)
+				CheckPrimaryKeys();
+				foreach (KeyValuePair<Type, object> change in _removes)
 				{
-					List<object> rows = _db.RowsOf(change.Key);
-					if (rows.Contains(change.Value))
-						continue;
-					NumberAutoGen(change.Value, rows);
-					rows.Add(change.Value);
+					object key = Key(change.Value);
+					_db.RowsOf(change.Key).RemoveAll(r => object.Equals(r[IdColumn(change.Key).Name], key));
+					Identity(change.Key).Remove(key);
 				}
-				PendingRemoves.Clear();
-				PendingAdds.Clear();
-				FillParents();
+				foreach (KeyValuePair<Type, object> change in _adds)
+				{
+					NumberAutoGen(change.Value, _db.RowsOf(change.Key));
+					_db.RowsOf(change.Key).Add(Snapshot(change.Value));
+					Identity(change.Key)[Key(change.Value)] = change.Value;
+				}
+				_removes.Clear();
+				_adds.Clear();
+				// Every entity this context holds writes its values back to its row.
+				foreach (KeyValuePair<Type, Dictionary<object, object>> table in _identity)
+					foreach (object entity in table.Value.Values)
+						foreach (Dictionary<string, object> row in _db.RowsOf(table.Key))
+							if (object.Equals(row[IdColumn(table.Key).Name], Key(entity)))
+								foreach (KeyValuePair<string, object> column in Snapshot(entity))
+									row[column.Key] = column.Value;
+				foreach (KeyValuePair<Type, Dictionary<object, object>> table in _identity)
+					foreach (object entity in table.Value.Values)
+						FillParents(entity);
 			}
 		}
 
@@ -178,27 +201,103 @@ namespace System.Data.DLinq
 		{
 			lock (_db)
 			{
-				PendingAdds.Clear();
-				PendingRemoves.Clear();
+				_adds.Clear();
+				_removes.Clear();
 			}
 		}
 
-		static IEnumerable<KeyValuePair<MemberInfo, T>> Marked<T>(Type type) where T : Attribute
+		/// <summary>
+		/// Refuses the whole submit when a new row repeats the Id column of a stored row, as the
+		/// primary key does on the server; the changes stay pending.
+		/// </summary>
+		void CheckPrimaryKeys()
+		{
+			foreach (KeyValuePair<Type, object> change in _adds)
+			{
+				MemberInfo id = IdColumn(change.Key);
+				if (id == null || Column(id).AutoGen)
+					continue;
+				object key = Key(change.Value);
+				bool removed = _removes.Exists(r => r.Key == change.Key && object.Equals(Key(r.Value), key));
+				if (!removed && _db.RowsOf(change.Key).Exists(r => object.Equals(r[id.Name], key)))
+					throw new InvalidOperationException("Violation of PRIMARY KEY: " + key);
+			}
+		}
+
+		Dictionary<object, object> Identity(Type type)
+		{
+			Dictionary<object, object> map;
+			if (!_identity.TryGetValue(type, out map))
+				_identity[type] = map = new Dictionary<object, object>();
+			return map;
+		}
+
+		object Materialize(Type type, Dictionary<string, object> row)
+		{
+			object key = row[IdColumn(type).Name];
+			object entity;
+			if (Identity(type).TryGetValue(key, out entity))
+				return entity;
+			entity = Activator.CreateInstance(type, true);
+			foreach (MemberInfo m in Columns(type))
+				SetMember(entity, m, row[m.Name]);
+			Identity(type)[key] = entity;
+			FillParents(entity);
+			return entity;
+		}
+
+		static Dictionary<string, object> Snapshot(object entity)
+		{
+			Dictionary<string, object> row = new Dictionary<string, object>();
+			foreach (MemberInfo m in Columns(entity.GetType()))
+				row[m.Name] = GetMember(entity, m);
+			return row;
+		}
+
+		static ColumnAttribute Column(MemberInfo m)
+		{
+			return (ColumnAttribute) Attribute.GetCustomAttribute(m, typeof(ColumnAttribute));
+		}
+
+		static IEnumerable<MemberInfo> Columns(Type type)
 		{
 			foreach (MemberInfo m in type.GetMembers(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
-			{
-				if (m.MemberType != MemberTypes.Property && m.MemberType != MemberTypes.Field)
-					continue;
-				object[] attrs = m.GetCustomAttributes(typeof(T), true);
-				if (attrs.Length > 0)
-					yield return new KeyValuePair<MemberInfo, T>(m, (T) attrs[0]);
-			}
+				if ((m.MemberType == MemberTypes.Property || m.MemberType == MemberTypes.Field) && Column(m) != null)
+					yield return m;
 		}
 
-		static object GetMember(object row, MemberInfo m)
+		static MemberInfo IdColumn(Type type)
 		{
+			foreach (MemberInfo m in Columns(type))
+				if (Column(m).Id)
+					return m;
+			return null;
+		}
+
+		static object Key(object entity)
+		{
+			return GetMember(entity, IdColumn(entity.GetType()));
+		}
+
+		// A column with Storage is read and written through that field, else through the member.
+		static object GetMember(object entity, MemberInfo m)
+		{
+			string storage = Column(m) == null ? null : Column(m).Storage;
+			if (storage != null)
+				return StorageField(entity.GetType(), storage).GetValue(entity);
 			PropertyInfo p = m as PropertyInfo;
-			return p != null ? p.GetValue(row, null) : ((FieldInfo) m).GetValue(row);
+			return p != null ? p.GetValue(entity, null) : ((FieldInfo) m).GetValue(entity);
+		}
+
+		static void SetMember(object entity, MemberInfo m, object value)
+		{
+			string storage = Column(m).Storage;
+			if (storage != null)
+				StorageField(entity.GetType(), storage).SetValue(entity, value);
+			else if (m is PropertyInfo)
+				((PropertyInfo) m).SetValue(entity, value, null);
+			else
+				((FieldInfo) m).SetValue(entity, value);
 		}
 
 		static FieldInfo StorageField(Type type, string name)
@@ -215,70 +314,46 @@ namespace System.Data.DLinq
 		/// <summary>
 		/// Gives each AutoGen column of a new row the table's highest value plus one.
 		/// </summary>
-		static void NumberAutoGen(object row, List<object> rows)
+		static void NumberAutoGen(object entity, List<Dictionary<string, object>> rows)
 		{
-			foreach (KeyValuePair<MemberInfo, ColumnAttribute> col in Marked<ColumnAttribute>(row.GetType()))
+			foreach (MemberInfo m in Columns(entity.GetType()))
 			{
-				if (!col.Value.AutoGen)
+				if (!Column(m).AutoGen)
 					continue;
 				long max = 0;
-				foreach (object other in rows)
-					max = Math.Max(max, Convert.ToInt64(GetMember(other, col.Key)));
-				if (col.Value.Storage != null)
-				{
-					FieldInfo f = StorageField(row.GetType(), col.Value.Storage);
-					f.SetValue(row, Convert.ChangeType(max + 1, f.FieldType));
-				}
-				else if (col.Key is PropertyInfo)
-				{
-					PropertyInfo p = (PropertyInfo) col.Key;
-					p.SetValue(row, Convert.ChangeType(max + 1, p.PropertyType), null);
-				}
-				else
-				{
-					FieldInfo f = (FieldInfo) col.Key;
-					f.SetValue(row, Convert.ChangeType(max + 1, f.FieldType));
-				}
+				foreach (Dictionary<string, object> row in rows)
+					max = Math.Max(max, Convert.ToInt64(row[m.Name]));
+				SetMember(entity, m, Convert.ChangeType(max + 1, Column(m).Storage != null
+					? StorageField(entity.GetType(), Column(m).Storage).FieldType : ((PropertyInfo) m).PropertyType));
 			}
 		}
 
 		/// <summary>
-		/// Links every empty parent EntityRef to the parent-table row whose Id column equals this row's ThisKey.
+		/// Links each empty parent EntityRef of the entity to this context's entity of the parent
+		/// row whose Id column equals the entity's ThisKey.
 		/// </summary>
-		void FillParents()
+		void FillParents(object entity)
 		{
-			foreach (KeyValuePair<Type, List<object>> table in _db.Rows)
+			Type type = entity.GetType();
+			foreach (MemberInfo m in type.GetMembers(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
 			{
-				foreach (KeyValuePair<MemberInfo, AssociationAttribute> assoc in Marked<AssociationAttribute>(table.Key))
+				AssociationAttribute assoc = (AssociationAttribute) Attribute.GetCustomAttribute(m, typeof(AssociationAttribute));
+				if (assoc == null || !assoc.IsParent || assoc.Storage == null || assoc.ThisKey == null)
+					continue;
+				FieldInfo refField = StorageField(type, assoc.Storage);
+				Type parentType = refField.FieldType.GetGenericArguments()[0];
+				PropertyInfo entityProp = refField.FieldType.GetProperty("Entity");
+				object boxed = refField.GetValue(entity);
+				if (entityProp.GetValue(boxed, null) != null)
+					continue;
+				object key = type.GetProperty(assoc.ThisKey).GetValue(entity, null);
+				foreach (Dictionary<string, object> row in _db.RowsOf(parentType))
 				{
-					if (!assoc.Value.IsParent || assoc.Value.Storage == null || assoc.Value.ThisKey == null)
-						continue;
-					FieldInfo refField = StorageField(table.Key, assoc.Value.Storage);
-					Type parentType = refField.FieldType.GetGenericArguments()[0];
-					PropertyInfo entityProp = refField.FieldType.GetProperty("Entity");
-					PropertyInfo thisKey = table.Key.GetProperty(assoc.Value.ThisKey);
-					MemberInfo parentId = null;
-					foreach (KeyValuePair<MemberInfo, ColumnAttribute> col in Marked<ColumnAttribute>(parentType))
-						if (col.Value.Id)
-							parentId = col.Key;
-					if (parentId == null)
-						continue;
-					List<object> parents = _db.RowsOf(parentType);
-					foreach (object row in table.Value)
+					if (object.Equals(row[IdColumn(parentType).Name], key))
 					{
-						object boxed = refField.GetValue(row);
-						if (entityProp.GetValue(boxed, null) != null)
-							continue;
-						object key = thisKey.GetValue(row, null);
-						foreach (object parent in parents)
-						{
-							if (object.Equals(GetMember(parent, parentId), key))
-							{
-								entityProp.SetValue(boxed, parent, null);
-								refField.SetValue(row, boxed);
-								break;
-							}
-						}
+						entityProp.SetValue(boxed, Materialize(parentType, row), null);
+						refField.SetValue(entity, boxed);
+						break;
 					}
 				}
 			}
@@ -298,29 +373,18 @@ namespace System.Data.DLinq
 		{
 			if (entity == null)
 				throw new ArgumentNullException("entity");
-			lock (_context.Database)
-				_context.PendingAdds.Add(new KeyValuePair<Type, object>(typeof(T), entity));
+			_context.Pending(true, typeof(T), entity);
 		}
 
 		public void RemoveAll(IEnumerable<T> entities)
 		{
-			List<T> copy = new List<T>(entities);
-			lock (_context.Database)
-				foreach (T entity in copy)
-					_context.PendingRemoves.Add(new KeyValuePair<Type, object>(typeof(T), entity));
+			foreach (T entity in new List<T>(entities))
+				_context.Pending(false, typeof(T), entity);
 		}
 
 		public IEnumerator<T> GetEnumerator()
 		{
-			List<T> rows = new List<T>();
-			MemoryDatabase db = _context.Database;
-			lock (db)
-			{
-				if (db.Exists)
-					foreach (object row in db.RowsOf(typeof(T)))
-						rows.Add((T) row);
-			}
-			return rows.GetEnumerator();
+			return _context.Read<T>().GetEnumerator();
 		}
 
 		IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }

@@ -124,7 +124,7 @@ namespace Pelrinex.Properties {
         }
         
         [global::System.Configuration.UserScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("Data Source=localhost;Initial Catalog=ClubCardStorage;Integrated Security=True")]
+        [global::System.Configuration.DefaultSettingValueAttribute("Data Source=localhost;Initial Catalog=ClubCardStorage;Integrated Security=True;Connect Timeout=2")]
         public string ConnectionStringTemplate {
             get {
                 return ((string)(this["ConnectionStringTemplate"]));
