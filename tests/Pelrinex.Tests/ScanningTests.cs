@@ -104,5 +104,17 @@ namespace Pelrinex.Tests
                 cfg.WriteToLog = true;
             }
         }
+
+        [Fact]
+        public void APortThatCannotOpenShowsItsErrorAndTheKeyboardStays()
+        {
+            PelrinexWorkItem root = Desk.Start();
+            string error = null;
+            Desk.Answer(f => { error = f.Text; Desk.Click(f, "OK"); });
+
+            Assert.False(root.Shell.Controller.SelectSerialport("/dev/pelrinex-no-such-port"));
+            Assert.Equal(Resources.Error, error);
+            Assert.Equal(String.Empty, Settings.Open().ReadingDevice);
+        }
     }
 }
