@@ -12,7 +12,6 @@ namespace Pelrinex
     public class CardsManagerForm : Form
     {
         private CardsManagerController controller;
-        private DeckWorkspace deckWorkspace1 = new DeckWorkspace();
 
         [CreateNew]
         public CardsManagerController Controller
@@ -25,9 +24,7 @@ namespace Pelrinex
             Text = "Cards";
             Width = 800;
             Height = 500;
-            deckWorkspace1.Name = "deckWorkspace1";
-            deckWorkspace1.Dock = DockStyle.Fill;
-            Controls.Add(deckWorkspace1);
+            EditorForms.Workspace(this);
             Controls.Add(EditorForms.ButtonBar(this, delegate
             {
                 controller.Update();
@@ -38,6 +35,18 @@ namespace Pelrinex
 
     static class EditorForms
     {
+        /// <summary>
+        /// The dialog's deckWorkspace1, filling it, where the work item shows the card type's
+        /// control.
+        /// </summary>
+        internal static void Workspace(Form form)
+        {
+            DeckWorkspace deckWorkspace1 = new DeckWorkspace();
+            deckWorkspace1.Name = "deckWorkspace1";
+            deckWorkspace1.Dock = DockStyle.Fill;
+            form.Controls.Add(deckWorkspace1);
+        }
+
         /// <summary>
         /// OK and Cancel at the bottom of a dialog; each runs its action and closes the dialog with
         /// its result.

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Microsoft.Practices.CompositeUI.WinForms;
 
 namespace Pelrinex
 {
@@ -8,16 +7,13 @@ namespace Pelrinex
     /// </summary>
     public class LogForm : Form
     {
-        private DeckWorkspace deckWorkspace1 = new DeckWorkspace();
 
         public LogForm()
         {
             Text = "Log";
             Width = 900;
             Height = 500;
-            deckWorkspace1.Name = "deckWorkspace1";
-            deckWorkspace1.Dock = DockStyle.Fill;
-            Controls.Add(deckWorkspace1);
+            EditorForms.Workspace(this);
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)

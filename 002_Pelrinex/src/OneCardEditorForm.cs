@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Microsoft.Practices.CompositeUI.WinForms;
 using Microsoft.Practices.ObjectBuilder;
 
 namespace Pelrinex
@@ -11,7 +10,6 @@ namespace Pelrinex
     /// </summary>
     public class OneCardEditorForm : Form
     {
-        private DeckWorkspace deckWorkspace1 = new DeckWorkspace();
         private DialogResult myDialogResult;
 
         [CreateNew]
@@ -29,9 +27,7 @@ namespace Pelrinex
             Text = "Card";
             Width = 560;
             Height = 520;
-            deckWorkspace1.Name = "deckWorkspace1";
-            deckWorkspace1.Dock = DockStyle.Fill;
-            Controls.Add(deckWorkspace1);
+            EditorForms.Workspace(this);
             Controls.Add(EditorForms.ButtonBar(this, delegate
             {
                 myDialogResult = DialogResult.OK;
