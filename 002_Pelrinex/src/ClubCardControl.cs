@@ -46,8 +46,6 @@ namespace Pelrinex
             Controls.Add(buttons);
         }
 
-        internal DataGridView Grid { get { return grid; } }
-
         [EventSubscription("event://CardManager/UpdateView")]
         [EventSubscription("event://CardAdded_2DB")]
         [EventSubscription("Pelrinex/Reload")]
@@ -64,7 +62,7 @@ namespace Pelrinex
                 sm.Update(table);
         }
 
-        internal void EditSelected()
+        private void EditSelected()
         {
             if (grid.CurrentRow == null)
                 return;

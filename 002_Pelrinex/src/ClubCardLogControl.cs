@@ -62,12 +62,10 @@ namespace Pelrinex
             bar.Controls.Add(button);
         }
 
-        internal DataGridView Grid { get { return grid; } }
-
         /// <summary>
         /// Lists all entries, or with period those from the first day to the end of the second.
         /// </summary>
-        internal void ShowLog(bool period)
+        private void ShowLog(bool period)
         {
             this.period = period;
             IEnumerable<ClubCardLogEntity> entries = period
@@ -89,7 +87,7 @@ namespace Pelrinex
             ShowLog(period);
         }
 
-        internal void EditSelected()
+        private void EditSelected()
         {
             if (grid.CurrentRow == null)
                 return;
@@ -103,14 +101,14 @@ namespace Pelrinex
             }
         }
 
-        internal void ClearLog()
+        private void ClearLog()
         {
             sm.ClubCardLog_Clear();
             sm.AcceptChanges();
             ShowLog(period);
         }
 
-        internal void ExportLog()
+        private void ExportLog()
         {
             grid.SelectAll();
             Export(this, new DataEventArgs<DataObject>(grid.GetClipboardContent()));

@@ -28,8 +28,6 @@ namespace Pelrinex
             Controls.Add(list);
         }
 
-        internal ListView List { get { return list; } }
-
         protected override void OnVisibleChanged(EventArgs e)
         {
             if (Visible)
@@ -37,7 +35,7 @@ namespace Pelrinex
             base.OnVisibleChanged(e);
         }
 
-        internal void UpdateView()
+        private void UpdateView()
         {
             Dictionary<string, List<ClubCardLogEntity>> cards = new Dictionary<string, List<ClubCardLogEntity>>();
             DateTime today = DateTime.Today;
