@@ -36,6 +36,26 @@ namespace Pelrinex
     static class EditorForms
     {
         /// <summary>
+        /// A row of buttons along the top of a view.
+        /// </summary>
+        internal static FlowLayoutPanel Toolbar(Control view)
+        {
+            FlowLayoutPanel bar = new FlowLayoutPanel();
+            bar.Dock = DockStyle.Top;
+            bar.Height = 32;
+            view.Controls.Add(bar);
+            return bar;
+        }
+
+        internal static void AddButton(Control bar, string text, EventHandler click)
+        {
+            Button button = new Button();
+            button.Text = text;
+            button.Click += click;
+            bar.Controls.Add(button);
+        }
+
+        /// <summary>
         /// The dialog's deckWorkspace1, filling it, where the work item shows the card type's
         /// control.
         /// </summary>

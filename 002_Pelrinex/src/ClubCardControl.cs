@@ -30,20 +30,10 @@ namespace Pelrinex
             grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             grid.MultiSelect = false;
 
-            FlowLayoutPanel buttons = new FlowLayoutPanel();
-            buttons.Dock = DockStyle.Top;
-            buttons.Height = 32;
-            Button create = new Button();
-            create.Text = "New";
-            create.Click += delegate { CreateClubCard(this, EventArgs.Empty); };
-            Button edit = new Button();
-            edit.Text = "Edit";
-            edit.Click += delegate { EditSelected(); };
-            buttons.Controls.Add(create);
-            buttons.Controls.Add(edit);
-
             Controls.Add(grid);
-            Controls.Add(buttons);
+            FlowLayoutPanel buttons = EditorForms.Toolbar(this);
+            EditorForms.AddButton(buttons, "New", delegate { CreateClubCard(this, EventArgs.Empty); });
+            EditorForms.AddButton(buttons, "Edit", delegate { EditSelected(); });
         }
 
         [EventSubscription("event://CardManager/UpdateView")]

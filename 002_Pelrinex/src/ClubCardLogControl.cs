@@ -38,28 +38,15 @@ namespace Pelrinex
                     grid.Columns["ClubCardTable"].Visible = false;
             };
 
-            FlowLayoutPanel buttons = new FlowLayoutPanel();
-            buttons.Dock = DockStyle.Top;
-            buttons.Height = 32;
+            Controls.Add(grid);
+            FlowLayoutPanel buttons = EditorForms.Toolbar(this);
             buttons.Controls.Add(from);
             buttons.Controls.Add(to);
-            AddButton(buttons, "Period", delegate { ShowLog(true); });
-            AddButton(buttons, "All", delegate { ShowLog(false); });
-            AddButton(buttons, "Edit", delegate { EditSelected(); });
-            AddButton(buttons, "Clear", delegate { ClearLog(); });
-            AddButton(buttons, "Export", delegate { ExportLog(); });
-
-            Controls.Add(grid);
-            Controls.Add(buttons);
-            ShowLog(false);
-        }
-
-        private static void AddButton(Control bar, string text, EventHandler click)
-        {
-            Button button = new Button();
-            button.Text = text;
-            button.Click += click;
-            bar.Controls.Add(button);
+            EditorForms.AddButton(buttons, "Period", delegate { ShowLog(true); });
+            EditorForms.AddButton(buttons, "All", delegate { ShowLog(false); });
+            EditorForms.AddButton(buttons, "Edit", delegate { EditSelected(); });
+            EditorForms.AddButton(buttons, "Clear", delegate { ClearLog(); });
+            EditorForms.AddButton(buttons, "Export", delegate { ExportLog(); });
         }
 
         /// <summary>

@@ -173,7 +173,7 @@ namespace System.Data.DLinq
 				foreach (KeyValuePair<Type, object> change in _removes)
 				{
 					object key = Key(change.Value);
-					_db.RowsOf(change.Key).RemoveAll(r => object.Equals(r[IdColumn(change.Key).Name], key));
+					_db.RowsOf(change.Key).Remove(Row(change.Key, key));
 					Identity(change.Key).Remove(key);
 				}
 				foreach (KeyValuePair<Type, object> change in _adds)
@@ -184,16 +184,19 @@ namespace System.Data.DLinq
 				}
 				_removes.Clear();
 				_adds.Clear();
-				// Every entity this context holds writes its values back to its row.
-				foreach (KeyValuePair<Type, Dictionary<object, object>> table in _identity)
-					foreach (object entity in table.Value.Values)
-						foreach (Dictionary<string, object> row in _db.RowsOf(table.Key))
-							if (object.Equals(row[IdColumn(table.Key).Name], Key(entity)))
-								foreach (KeyValuePair<string, object> column in Snapshot(entity))
-									row[column.Key] = column.Value;
-				foreach (KeyValuePair<Type, Dictionary<object, object>> table in _identity)
-					foreach (object entity in table.Value.Values)
+				// Every entity this context holds writes its values back to its row and gets its
+				// parents; copies are walked, since linking a parent may read it into the map.
+				foreach (KeyValuePair<Type, Dictionary<object, object>> table in new List<KeyValuePair<Type, Dictionary<object, object>>>(_identity))
+				{
+					foreach (object entity in new List<object>(table.Value.Values))
+					{
+						Dictionary<string, object> row = Row(table.Key, Key(entity));
+						if (row != null)
+							foreach (KeyValuePair<string, object> column in Snapshot(entity))
+								row[column.Key] = column.Value;
 						FillParents(entity);
+					}
+				}
 			}
 		}
 
@@ -219,9 +222,17 @@ namespace System.Data.DLinq
 					continue;
 				object key = Key(change.Value);
 				bool removed = _removes.Exists(r => r.Key == change.Key && object.Equals(Key(r.Value), key));
-				if (!removed && _db.RowsOf(change.Key).Exists(r => object.Equals(r[id.Name], key)))
+				if (!removed && Row(change.Key, key) != null)
 					throw new InvalidOperationException("Violation of PRIMARY KEY: " + key);
 			}
+		}
+
+		/// <summary>
+		/// The stored row of the type whose Id column holds the key, or null.
+		/// </summary>
+		Dictionary<string, object> Row(Type type, object key)
+		{
+			return _db.RowsOf(type).Find(r => object.Equals(r[IdColumn(type).Name], key));
 		}
 
 		Dictionary<object, object> Identity(Type type)
@@ -282,7 +293,7 @@ namespace System.Data.DLinq
 		// A column with Storage is read and written through that field, else through the member.
 		static object GetMember(object entity, MemberInfo m)
 		{
-			string storage = Column(m) == null ? null : Column(m).Storage;
+			string storage = Column(m).Storage;
 			if (storage != null)
 				return StorageField(entity.GetType(), storage).GetValue(entity);
 			PropertyInfo p = m as PropertyInfo;
@@ -346,15 +357,11 @@ namespace System.Data.DLinq
 				object boxed = refField.GetValue(entity);
 				if (entityProp.GetValue(boxed, null) != null)
 					continue;
-				object key = type.GetProperty(assoc.ThisKey).GetValue(entity, null);
-				foreach (Dictionary<string, object> row in _db.RowsOf(parentType))
+				Dictionary<string, object> row = Row(parentType, type.GetProperty(assoc.ThisKey).GetValue(entity, null));
+				if (row != null)
 				{
-					if (object.Equals(row[IdColumn(parentType).Name], key))
-					{
-						entityProp.SetValue(boxed, Materialize(parentType, row), null);
-						refField.SetValue(entity, boxed);
-						break;
-					}
+					entityProp.SetValue(boxed, Materialize(parentType, row), null);
+					refField.SetValue(entity, boxed);
 				}
 			}
 		}

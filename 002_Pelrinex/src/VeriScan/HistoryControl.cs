@@ -95,12 +95,7 @@ namespace Pelrinex.VeriScan
 
         private void ShowSelected()
         {
-            HistoryItem selected = null;
-            int index = list.SelectedIndices.Count > 0 ? list.SelectedIndices[0] : -1;
-            foreach (HistoryItem item in controller.HistoryCollection)
-                if (index-- == 0) selected = item;
-
-            ClubCard card = selected == null ? null : selected.Card as ClubCard;
+            ClubCard card = list.SelectedItems.Count > 0 ? list.SelectedItems[0].Tag as ClubCard : null;
             photo.Image = card == null ? null : card.Image;
             details.Text = card == null ? String.Empty : String.Format(
                 "Id: {0}\nName: {1}\nBirthdate: {2:d}\nGender: {3}\nAddress: {4}\nCategory: {5}\n" +
