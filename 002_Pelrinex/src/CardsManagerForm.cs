@@ -27,8 +27,8 @@ namespace Pelrinex
             EditorForms.Workspace(this);
             Controls.Add(EditorForms.ButtonBar(this, delegate
             {
-                controller.Update();
                 controller.Accept();
+                controller.Update();
             }, delegate { controller.Cancel(); }));
         }
     }

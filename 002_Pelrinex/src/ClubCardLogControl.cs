@@ -69,6 +69,7 @@ namespace Pelrinex
         }
 
         [EventSubscription("LogUpdated", Thread = ThreadOption.UserInterface)]
+        [EventSubscription("event://CardManager/UpdateTable", Thread = ThreadOption.UserInterface)]
         public void LogUpdated(object sender, EventArgs e)
         {
             ShowLog(period);

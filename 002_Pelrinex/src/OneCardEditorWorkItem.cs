@@ -87,6 +87,7 @@ namespace Pelrinex {
                 editor.ShowDialog();
                 if (editor.MyDialogResult == DialogResult.OK) {
                     sm.Update(card);
+                    sm.AcceptChanges();
                     EventTopics["event://CardEditor/ReloadCard"].Fire(this, new DataEventArgs<Card>(card), this, PublicationScope.Global);
                 }
             }

@@ -106,6 +106,8 @@ namespace System.Data.DLinq
 		readonly MemoryDatabase _db;
 		DbConnection _connection;
 		readonly Dictionary<Type, Dictionary<object, object>> _identity = new Dictionary<Type, Dictionary<object, object>>();
+		// Per entity, its column values as read or last submitted by this context.
+		readonly Dictionary<object, Dictionary<string, object>> _read = new Dictionary<object, Dictionary<string, object>>();
 		readonly List<KeyValuePair<Type, object>> _adds = new List<KeyValuePair<Type, object>>();
 		readonly List<KeyValuePair<Type, object>> _removes = new List<KeyValuePair<Type, object>>();
 
@@ -181,19 +183,22 @@ namespace System.Data.DLinq
 					NumberAutoGen(change.Value, _db.RowsOf(change.Key));
 					_db.RowsOf(change.Key).Add(Snapshot(change.Value));
 					Identity(change.Key)[Key(change.Value)] = change.Value;
+					_read[change.Value] = Snapshot(change.Value);
 				}
 				_removes.Clear();
 				_adds.Clear();
-				// Every entity this context holds writes its values back to its row and gets its
-				// parents; copies are walked, since linking a parent may read it into the map.
+				// Every entity this context holds writes the values it changed back to its row and gets
+				// its parents; copies are walked, since linking a parent may read it into the map.
 				foreach (KeyValuePair<Type, Dictionary<object, object>> table in new List<KeyValuePair<Type, Dictionary<object, object>>>(_identity))
 				{
 					foreach (object entity in new List<object>(table.Value.Values))
 					{
 						Dictionary<string, object> row = Row(table.Key, Key(entity));
+						Dictionary<string, object> read = _read[entity];
 						if (row != null)
 							foreach (KeyValuePair<string, object> column in Snapshot(entity))
-								row[column.Key] = column.Value;
+								if (!StructuralComparisons.StructuralEqualityComparer.Equals(column.Value, read[column.Key]))
+									row[column.Key] = read[column.Key] = column.Value;
 						FillParents(entity);
 					}
 				}
@@ -253,6 +258,7 @@ namespace System.Data.DLinq
 			foreach (MemberInfo m in Columns(type))
 				SetMember(entity, m, row[m.Name]);
 			Identity(type)[key] = entity;
+			_read[entity] = Snapshot(entity);
 			FillParents(entity);
 			return entity;
 		}

@@ -1,7 +1,9 @@
 /* Stand-in for the Windows user32 functions MapVirtualKey, GetKeyboardState and ToAscii (US layout), built as libuser32.so for Mono. */
 #include <string.h>
-#include <X11/Xlib.h>
-#include <X11/keysym.h>
+#include <mono/metadata/appdomain.h>
+#include <mono/metadata/class.h>
+#include <mono/metadata/image.h>
+#include <mono/metadata/object.h>
 
 #define VK_TAB     0x09
 #define VK_RETURN  0x0D
@@ -14,37 +16,26 @@ unsigned int MapVirtualKey(unsigned int code, unsigned int type)
 	return code;
 }
 
-static Display *display;
-static int display_tried;
-
-/* Whether the X server's keymap shows one of the two keys of this keysym pair down. */
-static int keys_down(const char *keys, KeySym left, KeySym right)
-{
-	KeyCode l = XKeysymToKeycode(display, left), r = XKeysymToKeycode(display, right);
-
-	return (l && (keys[l / 8] & (1 << (l % 8)))) || (r && (keys[r / 8] & (1 << (r % 8))));
-}
-
-/* Fills the 256-byte state; Shift and Control get their high bit when the X server reports them held. */
+/* Fills the 256-byte state; Shift and Control get their high bit when Control.ModifierKeys, which Mono
+   keeps as of the key message being dispatched, holds them. Mono's own exports are called. */
 int GetKeyboardState(unsigned char *state)
 {
-	Window root, child;
-	int rx, ry, wx, wy;
-	unsigned int mask = 0;
-	char keys[32];
+	static MonoMethod *modifier_keys;
+	MonoImage *forms;
+	int keys;
 
 	memset(state, 0, 256);
-	if (!display_tried) {
-		display_tried = 1;
-		display = XOpenDisplay(NULL);
+	if (modifier_keys == NULL) {
+		forms = mono_image_loaded("System.Windows.Forms");
+		if (forms == NULL)
+			return 1;
+		modifier_keys = mono_class_get_method_from_name(
+			mono_class_from_name(forms, "System.Windows.Forms", "Control"), "get_ModifierKeys", 0);
 	}
-	if (display == NULL)
-		return 1;
-	XQueryPointer(display, DefaultRootWindow(display), &root, &child, &rx, &ry, &wx, &wy, &mask);
-	XQueryKeymap(display, keys);
-	if ((mask & ShiftMask) || keys_down(keys, XK_Shift_L, XK_Shift_R))
+	keys = *(int *) mono_object_unbox(mono_runtime_invoke(modifier_keys, NULL, NULL, NULL));
+	if (keys & 0x10000)
 		state[VK_SHIFT] = 0x80;
-	if ((mask & ControlMask) || keys_down(keys, XK_Control_L, XK_Control_R))
+	if (keys & 0x20000)
 		state[VK_CONTROL] = 0x80;
 	return 1;
 }

@@ -47,7 +47,10 @@ namespace Pelrinex.Tests
             Assert.True(stored.Valid);
             Assert.Equal("Ann", stored.FirstName);
             Assert.Equal(1, Desk.LogCount);
-            Assert.Contains("<Id>800</Id>", File.ReadAllText(Desk.StorageFile));
+            Assert.Contains("<FirstName>Ann</FirstName>", File.ReadAllText(Desk.StorageFile));
+            Desk.Answer(f => Desk.Click(f, "Cancel"));
+            root.Commands["RunCardsManager"].Execute();
+            Assert.Equal("Ann", Desk.Storage.Find<ClubCard>("800").FirstName);
 
             bool edited = false;
             Desk.Answer(f => { edited = Field(f, 1).Text == "Ann"; Desk.Click(f, "Cancel"); });
@@ -103,6 +106,8 @@ namespace Pelrinex.Tests
             Desk.Scan(root, "903");
             Desk.Scan(root, "904");
             Assert.Equal(2, Desk.LogCount);
+            root.Commands["ViewLog"].Execute();
+            LogForm log = Application.OpenForms.OfType<LogForm>().Last();
 
             Desk.Answer(f =>
             {
@@ -118,6 +123,8 @@ namespace Pelrinex.Tests
             Assert.Null(Desk.Storage.Find<ClubCard>("903"));
             Assert.Equal("904", Assert.Single(Desk.Storage.ClubCardLogTable()).CardId);
             Assert.DoesNotContain("<CardId>903</CardId>", File.ReadAllText(Desk.StorageFile));
+            Assert.Single(Desk.All(log).OfType<DataGridView>().Single().Rows);
+            log.Close();
         }
 
         [Fact]
@@ -156,6 +163,13 @@ namespace Pelrinex.Tests
 
             Assert.Equal(Resources.DemoLimit, message);
             Assert.Equal(50, Desk.Storage.ClubCardTable().Rows.Count);
+
+            message = null;
+            Desk.Scan(root, "7777");
+            Desk.Answer(f => Desk.Click(f, "Yes"), f => { message = Desk.MessageText(f); Desk.Click(f, "OK"); });
+            Desk.Click(root.Shell.History, "Add");
+            Assert.Equal(Resources.DemoLimit, message);
+            Assert.Equal(0, Desk.LogCount);
         }
 
         [Fact]

@@ -43,6 +43,25 @@ namespace Pelrinex.Tests
         }
 
         [Fact]
+        public void AStaleCopyWritesBackOnlyWhatItChanged()
+        {
+            DbStorageManager a = Open(), b = Open();
+            a.Add(Card("1", "Ann"));
+            b.Find<ClubCard>("1");
+
+            ClubCard edited = a.Find<ClubCard>("1");
+            edited.FirstName = "Bob";
+            a.Update(edited);
+            ClubCard scanned = b.Find<ClubCard>("1");
+            scanned.LastAccess = new DateTime(2026, 5, 6);
+            b.Update(scanned);
+
+            ClubCard stored = Open().Find<ClubCard>("1");
+            Assert.Equal("Bob", stored.FirstName);
+            Assert.Equal(new DateTime(2026, 5, 6), stored.LastAccess);
+        }
+
+        [Fact]
         public void LogEntriesCarryTheirCardAndFollowThePeriod()
         {
             DbStorageManager sm = Open();

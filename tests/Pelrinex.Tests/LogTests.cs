@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
+using Pelrinex.Data;
 using Pelrinex.Properties;
 using Xunit;
 
@@ -11,12 +13,18 @@ namespace Pelrinex.Tests
     {
         private static readonly DateTime Today = DateTime.Today;
 
+        /// <summary>
+        /// A visit logged now, then moved to the given time in the storage's log.
+        /// </summary>
         private static void Visit(string id, DateTime time)
         {
             ClubCard card = new ClubCard();
             card.Id = id;
-            card.LastAccess = time;
             Desk.Storage.AddToLog(card);
+            ClubCardStorageDataSet data = (ClubCardStorageDataSet)typeof(XmlStorageManager)
+                .GetField("storage", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Desk.Storage);
+            data.CardsLog.Rows[data.CardsLog.Rows.Count - 1]["Time"] = time;
+            data.CardsLog.AcceptChanges();
         }
 
         private static LogForm OpenLog(PelrinexWorkItem root)
@@ -59,6 +67,17 @@ namespace Pelrinex.Tests
             Desk.Scan(root, "701");
             Assert.Equal(new[] { "701", "700", "701", "700" }, CardIds(log));
             log.Close();
+        }
+
+        [Fact]
+        public void ARefusedScanIsLoggedAtTheScanTime()
+        {
+            PelrinexWorkItem root = Desk.Start();
+            Desk.Store("705", false);
+
+            Desk.Scan(root, "705");
+
+            Assert.True(DateTime.Now - Assert.Single(Desk.Storage.ClubCardLogTable()).Time < TimeSpan.FromMinutes(1));
         }
 
         [Fact]

@@ -18,7 +18,8 @@ namespace Pelrinex.Data
             DataSetName = "ClubCardStorageDataSet";
             Tables.Add(_cards);
             Tables.Add(_cardsLog);
-            // No constraints: the storage removes a deleted card's log rows itself.
+            // No constraints, which Mono cannot read back from the file's schema: the storage removes a
+            // deleted card's log rows itself, and CardsLog refuses a row of a card not stored.
             Relations.Add(new DataRelation("Cards_CardsLog", _cards.IdColumn, _cardsLog.CardIdColumn, false));
         }
 
@@ -71,6 +72,17 @@ namespace Pelrinex.Data
             public DataColumn TimeColumn { get { return Columns["Time"]; } }
 
             public void RemoveCardsLogRow(CardsLogRow row) { Rows.Remove(row); }
+
+            /// <summary>
+            /// Refuses a new row whose card is not stored, as a foreign key would; rows read from the
+            /// file come in with EnforceConstraints off.
+            /// </summary>
+            protected override void OnRowChanging(DataRowChangeEventArgs e)
+            {
+                if (e.Action == DataRowAction.Add && DataSet.EnforceConstraints && ((CardsLogRow)e.Row).CardsRow == null)
+                    throw new InvalidConstraintException("Card " + e.Row["CardId"] + " is not stored.");
+                base.OnRowChanging(e);
+            }
 
             protected override DataTable CreateInstance() { return new CardsLogDataTable(); }
             protected override Type GetRowType() { return typeof(CardsLogRow); }

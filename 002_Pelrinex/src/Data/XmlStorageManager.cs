@@ -248,7 +248,7 @@ namespace Pelrinex.Data
             ClubCardStorageDataSet.CardsLogDataTable logTable = storage.CardsLog;
             ClubCardStorageDataSet.CardsLogRow row = (ClubCardStorageDataSet.CardsLogRow)logTable.NewRow();
             row.CardId = card.Id;
-            row.Time = card.LastAccess;
+            row.Time = DateTime.Now;
             logTable.Rows.Add(row);
             // Log entries are accepted immediately, so RejectChanges cannot undo a recorded visit.
             logTable.AcceptChanges();

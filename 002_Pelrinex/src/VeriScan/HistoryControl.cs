@@ -13,6 +13,7 @@ namespace Pelrinex.VeriScan
         public class HistoryItem
         {
             private readonly Card _card;
+            private readonly DateTime _time = DateTime.Now;
 
             public HistoryItem(Card card)
             {
@@ -20,6 +21,7 @@ namespace Pelrinex.VeriScan
             }
 
             public Card Card { get { return _card; } }
+            public DateTime Time { get { return _time; } }
         }
 
         private HistoryController controller;
@@ -82,7 +84,7 @@ namespace Pelrinex.VeriScan
             {
                 Card card = item.Card;
                 ListViewItem row = new ListViewItem(new string[] {
-                    card.LastAccess.ToString(), card.ToString(), card.Valid.ToString(), card.SystemMessage });
+                    item.Time.ToString(), card.ToString(), card.Valid.ToString(), card.SystemMessage });
                 row.ForeColor = card.SystemMessageColor;
                 row.Tag = card;
                 list.Items.Add(row);
