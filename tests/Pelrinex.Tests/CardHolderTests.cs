@@ -106,8 +106,7 @@ namespace Pelrinex.Tests
             Desk.Scan(root, "903");
             Desk.Scan(root, "904");
             Assert.Equal(2, Desk.LogCount);
-            root.Commands["ViewLog"].Execute();
-            LogForm log = Application.OpenForms.OfType<LogForm>().Last();
+            LogForm log = LogTests.OpenLog(root);
 
             Desk.Answer(f =>
             {
@@ -123,7 +122,7 @@ namespace Pelrinex.Tests
             Assert.Null(Desk.Storage.Find<ClubCard>("903"));
             Assert.Equal("904", Assert.Single(Desk.Storage.ClubCardLogTable()).CardId);
             Assert.DoesNotContain("<CardId>903</CardId>", File.ReadAllText(Desk.StorageFile));
-            Assert.Single(Desk.All(log).OfType<DataGridView>().Single().Rows);
+            Assert.Single(Grid(log).Rows);
             log.Close();
         }
 

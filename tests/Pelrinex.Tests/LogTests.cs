@@ -27,7 +27,7 @@ namespace Pelrinex.Tests
             data.CardsLog.AcceptChanges();
         }
 
-        private static LogForm OpenLog(PelrinexWorkItem root)
+        internal static LogForm OpenLog(PelrinexWorkItem root)
         {
             root.Commands["ViewLog"].Execute();
             return Application.OpenForms.OfType<LogForm>().Last();
