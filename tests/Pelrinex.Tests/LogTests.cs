@@ -81,6 +81,25 @@ namespace Pelrinex.Tests
         }
 
         [Fact]
+        public void AVisitWhoseCardWasDroppedStillShows()
+        {
+            PelrinexWorkItem root = Desk.Start();
+            Desk.Scan(root, "5555");
+            Desk.Answer(f => Desk.Click(f, "Yes"), f => Desk.Click(f, "Cancel"));
+            Desk.Click(root.Shell.History, "Add");
+            Desk.Answer(f => Desk.Click(f, "Cancel"));
+            root.Commands["RunCardsManager"].Execute();
+            LogForm log = OpenLog(root);
+            Desk.Click(log, "All");
+
+            Assert.Equal(new[] { "5555" }, CardIds(log));
+            foreach (DataGridViewRow row in Grid(log).Rows)
+                foreach (DataGridViewCell cell in row.Cells)
+                    Assert.NotNull(cell.FormattedValue);
+            log.Close();
+        }
+
+        [Fact]
         public void EditOnAnEntryStoresTheCard()
         {
             PelrinexWorkItem root = Desk.Start();

@@ -245,6 +245,7 @@ namespace Pelrinex.Data
 	/// <summary>
 	/// Serves the same log view from a typed DataSet row instead of the mapped entity; nullable
 	/// text columns are checked first, because the typed accessors throw on DBNull.
+	/// A visit whose card is deleted or was dropped has no card row; its card fields are then blank.
 	/// </summary>
 	public class ClubCardLogRow : ClubCardLogEntity
 	{
@@ -257,12 +258,12 @@ namespace Pelrinex.Data
 
 		public override bool Active
 		{
-			get { return _row.CardsRow.Active; }
+			get { return _row.CardsRow==null?false:_row.CardsRow.Active; }
 		}
 
 		public override string Address
 		{
-			get { return _row.CardsRow.IsAddressNull()?null:_row.CardsRow.Address; }
+			get { return _row.CardsRow==null||_row.CardsRow.IsAddressNull()?null:_row.CardsRow.Address; }
 		}
 
 		public override string CardId
@@ -272,17 +273,17 @@ namespace Pelrinex.Data
 
 		public override string FirstName
 		{
-			get { return _row.CardsRow.IsFirstNameNull()?null:_row.CardsRow.FirstName; }
+			get { return _row.CardsRow==null||_row.CardsRow.IsFirstNameNull()?null:_row.CardsRow.FirstName; }
 		}
 
 		public override string Gender
 		{
-			get { return _row.CardsRow.IsGenderNull()?null:_row.CardsRow.Gender; }
+			get { return _row.CardsRow==null||_row.CardsRow.IsGenderNull()?null:_row.CardsRow.Gender; }
 		}
 
 		public override string LastName
 		{
-			get { return _row.CardsRow.IsLastNameNull()?null:_row.CardsRow.LastName; }
+			get { return _row.CardsRow==null||_row.CardsRow.IsLastNameNull()?null:_row.CardsRow.LastName; }
 		}
 
 		public override int LogId
