@@ -107,16 +107,21 @@ namespace Pelrinex.Tests
             Desk.Scan(root, "904");
             Assert.Equal(2, Desk.LogCount);
             LogForm log = LogTests.OpenLog(root);
-
-            Desk.Answer(f =>
+            Action<Form> delete = f =>
             {
                 DataGridView grid = Grid(f);
                 Select(grid, "903");
                 // The user presses Delete on the selected row.
                 typeof(DataGridView).GetMethod("ProcessDeleteKey", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(grid, new object[] { Keys.Delete });
-                Desk.Click(f, "OK");
-            });
+            };
+            Desk.Answer(f => { delete(f); Desk.Click(f, "Cancel"); });
+            root.Commands["RunCardsManager"].Execute();
+            Desk.Answer(f => Desk.Click(f, "OK"));
+            root.Commands["RunCardsManager"].Execute();
+            Assert.Equal(2, Desk.LogCount);
+
+            Desk.Answer(f => { delete(f); Desk.Click(f, "OK"); });
             root.Commands["RunCardsManager"].Execute();
 
             Assert.Null(Desk.Storage.Find<ClubCard>("903"));

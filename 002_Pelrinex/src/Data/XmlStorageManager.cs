@@ -137,6 +137,8 @@ namespace Pelrinex.Data
 
         public void RejectChanges()
         {
+            // A deletion that is rejected no longer takes its card's log rows.
+            _deletedRows.Clear();
             if (storage.HasChanges())
                 storage.RejectChanges();
         }
