@@ -40,10 +40,12 @@ namespace Pelrinex
                 // subscriber.
                 _workItem.EventTopics["event://KeyPressed"]
                     .Fire(this, new DataEventArgs<IntPtr>(m.WParam), _workItem, PublicationScope.Global);
-                // Returning true stops the message from reaching the control; only the key-down
-                // message is swallowed, while key-up still arrives.
+                // Returning true stops the message from reaching the control; its key-up is
+                // swallowed as well, without firing, so a focused button never clicks on it.
                 return true;
             }
+            if (m.Msg == WM_KEYUP && _hwnd.Contains(m.HWnd))
+                return true;
             return false;
         }
     }

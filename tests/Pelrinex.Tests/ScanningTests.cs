@@ -17,6 +17,8 @@ namespace Pelrinex.Tests
                 Message m = Message.Create(root.Shell.Handle, 0x0100, (IntPtr)key, IntPtr.Zero);
                 Assert.True(root.MessageFilter.PreFilterMessage(ref m));
             }
+            Message up = Message.Create(root.Shell.History.List.Handle, 0x0101, (IntPtr)Keys.Space, IntPtr.Zero);
+            Assert.True(root.MessageFilter.PreFilterMessage(ref up));
 
             Desk.WaitFor(() => root.Shell.History.List.Items.Count == 1);
             ClubCard card = (ClubCard)root.Shell.History.List.Items[0].Tag;
