@@ -49,6 +49,8 @@ namespace Pelrinex {
 					, Resources.Error
 					, MessageBoxButtons.OK
 					, MessageBoxIcon.Error);
+				// The saved reader, or the keyboard when the saved one failed, replaces the disposed one.
+				InitializeReadingDevice(device == cfg.ReadingDevice ? String.Empty : cfg.ReadingDevice);
 				return false;
 			}
 		}

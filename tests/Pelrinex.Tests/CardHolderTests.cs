@@ -129,6 +129,11 @@ namespace Pelrinex.Tests
             Assert.DoesNotContain("<CardId>903</CardId>", File.ReadAllText(Desk.StorageFile));
             Assert.Single(Grid(log).Rows);
             log.Close();
+
+            Desk.Storage.Add(new ClubCard { Id = "907" });
+            Desk.Storage.ClearClubCardTable();
+            Assert.Null(Desk.Storage.Find<ClubCard>("907"));
+            Assert.Null(Desk.Storage.Find<ClubCard>("904"));
         }
 
         [Fact]

@@ -88,7 +88,8 @@ namespace Pelrinex.Tests
             DbStorageManager sm = Open();
             ClubCard card = Card("1", "Ann");
             sm.Add(card);
-            sm.Add(Card("1", "Bob"));
+            Assert.Throws<InvalidOperationException>(() => sm.Add(Card("1", "Bob")));
+            Assert.Throws<InvalidOperationException>(() => sm.Update(card));
 
             sm.RejectChanges();
             sm.AddToLog(card);

@@ -117,6 +117,10 @@ namespace Pelrinex.Tests
             Assert.False(root.Shell.Controller.SelectSerialport("/dev/pelrinex-no-such-port"));
             Assert.Equal(Resources.Error, error);
             Assert.Equal(String.Empty, Settings.Open().ReadingDevice);
+
+            Message m = Message.Create(root.Shell.Handle, 0x0100, (IntPtr)'7', IntPtr.Zero);
+            root.MessageFilter.PreFilterMessage(ref m);
+            Desk.WaitFor(() => root.Shell.History.List.Items.Count == 1);
         }
     }
 }

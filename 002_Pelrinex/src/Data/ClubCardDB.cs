@@ -45,7 +45,7 @@ namespace Pelrinex.Data
 		/// <summary>
 		/// Links this card to its rows in CardsLog.
 		/// </summary>
-		[Association(Storage = "_log", OtherKey = "LogId")]
+		[Association(Storage = "_log", OtherKey = "CardId")]
 		public EntitySet<ClubCardLogEntity> Log
 		{
 			get { return this._log; }

@@ -64,16 +64,16 @@ namespace Pelrinex.Data
             try
             {
                 // Only ClubCard instances can be added; any other Card type fails the cast, and
-                // that failure is swallowed like the storage errors below.
+                // that failure reaches the caller like the storage errors below.
                 db.ClubCards.Add(new ClubCardEntity((ClubCard) card));
                 db.SubmitChanges();
             }
             catch ( SqlException x )
-            { }
+            { throw; }
             catch ( InvalidOperationException x )
-            { }
+            { throw; }
             catch (Exception x)
-            { }
+            { throw; }
         }
 
         public void AddToLog(Card card)
@@ -84,7 +84,7 @@ namespace Pelrinex.Data
                 db.SubmitChanges();
             }
             catch ( SqlException x )
-            { }
+            { throw; }
         }
 
         /// <summary>
@@ -111,12 +111,13 @@ namespace Pelrinex.Data
             try
             {
                 // Removal is queued against the whole table and takes effect only when
-                // SubmitChanges runs; if it throws, the log is left unchanged.
+                // SubmitChanges runs; if it throws, the log is left unchanged and the error reaches
+                // the caller.
                 db.ClubCardLog.RemoveAll(db.ClubCardLog);
                 db.SubmitChanges();
             }
             catch ( Exception ex )
-            { }
+            { throw; }
         }
 
         public void ClearClubCardTable()
@@ -127,7 +128,7 @@ namespace Pelrinex.Data
                 db.SubmitChanges();
             }
             catch (Exception ex)
-            { }
+            { throw; }
         }
 
         public TCard Find<TCard>(string id) where TCard: Card, new()
@@ -140,7 +141,7 @@ namespace Pelrinex.Data
             try
             {
                 // Only ClubCard lookups are served; any other type, a missing id or more than one
-                // match all return null.
+                // match all return null, and other errors reach the caller.
                 if (type == typeof(ClubCard))
                 {
                     ClubCardEntity card = db.ClubCards.Single(c => c.Id == id);
@@ -150,7 +151,7 @@ namespace Pelrinex.Data
             catch ( InvalidOperationException x )
             { }
             catch ( Exception x )
-            { }
+            { throw; }
             return null;
         }
 
@@ -192,11 +193,11 @@ namespace Pelrinex.Data
                 db.SubmitChanges(ConflictMode.ContinueOnConflict);
             }
             catch ( ArgumentOutOfRangeException x )
-            { }
+            { throw; }
             catch ( InvalidOperationException x )
-            { }
+            { throw; }
             catch ( Exception x)
-            { }
+            { throw; }
         }
 
         public void Update(string id, string property, object value)

@@ -209,8 +209,8 @@ namespace Pelrinex.Data
                 if (table.Rows.Count >= demo_limit)
                     throw new DemoRestrictionException();
 
-                // Duplicate ids are ignored without notice; only the demo limit is reported to the
-                // user.
+                // Duplicate ids are ignored without notice, the demo limit is reported to the user,
+                // and any other failure reaches the caller.
                 DataRow[] rows = table.Select("Id = '" + FilterValue(card.Id) + "'");
                 if (rows.Length != 0)
                     throw new DublicateCardException();
@@ -237,7 +237,7 @@ namespace Pelrinex.Data
                 MessageBox.Show(Properties.Resources.DemoLimit, Properties.Resources.Error, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             catch (Exception e)
-            { }
+            { throw; }
         }
 
         public DataTable ClubCardTable()
@@ -296,7 +296,8 @@ namespace Pelrinex.Data
 
         public void ClearClubCardTable()
         {
-            foreach (ClubCardStorageDataSet.CardsRow row in storage.Cards.Rows)
+            // A copy is walked, since deleting a row not yet accepted removes it from Rows.
+            foreach (ClubCardStorageDataSet.CardsRow row in storage.Cards.Select())
                 row.Delete();
         }
 
