@@ -62,6 +62,7 @@ namespace Pelrinex {
 
     /// <summary>
     /// Always writes JPEG, so a round trip through this method recompresses and loses transparency.
+    /// An image the encoder refuses gives null, as no image, rather than partial bytes.
     /// </summary>
     public static byte[] ImageToByteArray(Image image) {
       if (image == null) { return null; }
@@ -72,6 +73,7 @@ namespace Pelrinex {
         }
         catch (System.Runtime.InteropServices.ExternalException) {
           // damn Win32 exception 
+          return null;
         }
 
         // ToArray still works after Close on a MemoryStream, so the bytes survive the close.

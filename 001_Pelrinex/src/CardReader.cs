@@ -68,16 +68,20 @@ namespace Pelrinex
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread. The buffer is copied and cleared before Loaded fires, so
-        /// input that arrives during the handler starts the next batch.
+        /// Runs on a thread-pool thread. The buffer is copied and cleared under its lock before
+        /// Loaded fires, so input that arrives during the handler starts the next batch.
         /// </summary>
         protected static void TimerExpired(object instance)
         {
             var ref_this = (CardReader) instance;
             if (ref_this.data.Length > 0)
             {
-                string val = ref_this.data.ToString();
-                ref_this.data.Remove(0, ref_this.data.Length);
+                string val;
+                lock (ref_this.data)
+                {
+                    val = ref_this.data.ToString();
+                    ref_this.data.Remove(0, ref_this.data.Length);
+                }
                 ref_this.FireLoaded(val);
             }
         }
@@ -94,7 +98,8 @@ namespace Pelrinex
             // Characters received while the reader is disabled are dropped, not buffered.
             if (Enabled)
             {
-                data.Append(key_code);
+                lock (data)
+                    data.Append(key_code);
                 Restart();
             }
         }
@@ -108,6 +113,7 @@ namespace Pelrinex
 
         public virtual void Dispose()
         {
+            timer.Dispose();
         }
     }
 }

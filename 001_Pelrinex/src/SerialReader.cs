@@ -23,7 +23,8 @@ namespace Pelrinex
             if (Enabled)
             {
                 // Runs on a secondary thread raised by SerialPort.
-                data.Append(serialPort.ReadExisting());
+                lock (data)
+                    data.Append(serialPort.ReadExisting());
                 Restart();
             }
         }
@@ -36,6 +37,7 @@ namespace Pelrinex
         public override void Dispose()
         {
             serialPort.Close();
+            base.Dispose();
         }
 
         private SerialPort serialPort;
