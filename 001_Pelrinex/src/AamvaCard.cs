@@ -8,7 +8,7 @@ namespace Pelrinex {
     /// <summary>
     /// The map is rebuilt from the resource for every card.
     /// </summary>
-    private Dictionary<string, string> dlinn = IIN_Map();
+    private Dictionary<string, string> _issuers = IIN_Map();
 
     private static Dictionary<string, string> IIN_Map() {
       var map = new Dictionary<string, string>();
@@ -24,7 +24,7 @@ namespace Pelrinex {
 
     public string IssuedBy(string iin) {
       // An unknown IIN throws KeyNotFoundException.
-      return dlinn[iin];
+      return _issuers[iin];
     }
 
     /// <summary>

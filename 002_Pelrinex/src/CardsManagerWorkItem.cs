@@ -30,8 +30,8 @@ namespace Pelrinex
             // ShowCardsManager runs.
             editor = Items.AddNew<CardsManagerForm>();
 
-            var clubCardController = Items.AddNew<ClubCardControl>();
-            supported_types.Add(clubCardController.AccessibleName, clubCardController);
+            var clubCardControl = Items.AddNew<ClubCardControl>();
+            supported_types.Add(clubCardControl.AccessibleName, clubCardControl);
         }
 
         [CommandHandler( "RunCardsManager" )]

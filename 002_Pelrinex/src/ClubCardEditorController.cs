@@ -33,7 +33,7 @@ namespace Pelrinex {
 		[EventPublication("event://Pelrinex/OneCardEditor/UpdateClubCard")]
 		public event EventHandler<DataEventArgs<Card>> UpdateClubCard;
 		[EventPublication("event://ClubCardEditor/PhotoChanged")]
-		public event EventHandler<DataEventArgs<Card>> PhotoChaged;
+		public event EventHandler<DataEventArgs<Card>> PhotoChanged;
 
 		public void UpdateModel(ClubCard card) {
 			DataEventArgs<Card> de = new DataEventArgs<Card>(card);
@@ -54,10 +54,10 @@ namespace Pelrinex {
                 switch (dr) {
                     case DialogResult.OK:
                         // The captured bytes must be an image format Bitmap can decode, or this
-                        // line throws before PhotoChaged is raised.
+                        // line throws before PhotoChanged is raised.
                         card.Image = new Bitmap(new MemoryStream(cg.Image_Array));
                         DataEventArgs<Card> de = new DataEventArgs<Card>(card);
-                        PhotoChaged(this, de);
+                        PhotoChanged(this, de);
                         break;
                     case DialogResult.Cancel:
                         break;

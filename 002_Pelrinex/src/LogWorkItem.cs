@@ -21,12 +21,12 @@ namespace Pelrinex
 
         [EventPublication("LogUpdated")]
         public event EventHandler LogUpdated ;
-        private LogForm exporter ;
+        private LogForm log_form ;
 
         protected override void OnRunStarted()
         {
             base.OnRunStarted();
-            exporter = Items.AddNew<LogForm>();
+            log_form = Items.AddNew<LogForm>();
             UserControl cclc = Items.AddNew<ClubCardLogControl>();
             // Controls are keyed by AccessibleName, so two controls sharing a name would make Add
             // throw.
@@ -55,7 +55,7 @@ namespace Pelrinex
             // The log control is chosen by the configured card type, which must match the
             // AccessibleName of a registered control or the lookup throws.
             Workspaces["deckWorkspace1"].Show(supported_types[cfg.CardType]);
-            exporter.Show();
+            log_form.Show();
         }
 
         [EventSubscription("Log/Export/ClubCard")]

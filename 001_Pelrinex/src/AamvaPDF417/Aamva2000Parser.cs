@@ -42,7 +42,7 @@ namespace Pelrinex.AamvaPDF417 {
       fields.Add("SPEC", "AAMVA DL/ID 2000");
       this.source = scanned_text;
 
-      int temp = Debug.IndentLevel;
+      int indent = Debug.IndentLevel;
       try {
         Debug.IndentLevel++;
         ParseHeader();
@@ -56,16 +56,16 @@ namespace Pelrinex.AamvaPDF417 {
         ParseFields(optional, false);
         Debug.IndentLevel--;
 
-        var ttt = new AamvaCard(fields);
-        ttt.Id = Card.ComputeHash(scanned_text);
-        return ttt;
+        var card = new AamvaCard(fields);
+        card.Id = Card.ComputeHash(scanned_text);
+        return card;
       } catch (ParseError e) {
         Debug.WriteLine(e.Message);
-        Debug.IndentLevel = temp;
+        Debug.IndentLevel = indent;
         return null;
       } catch (Exception e) {
         Debug.WriteLine(e.ToString());
-        Debug.IndentLevel = temp;
+        Debug.IndentLevel = indent;
         return null;
       }
     }
@@ -86,10 +86,10 @@ namespace Pelrinex.AamvaPDF417 {
     }
 
     private void ParseFields(Dictionary<string, string> codes, bool mandatory) {
-      foreach (var kvp in codes.Keys) {
+      foreach (var code in codes.Keys) {
         string val;
-        if (this.found_bar_codes.ContainsKey(kvp) && this.found_bar_codes.TryGetValue(kvp, out val)) {
-          string name = codes[kvp];
+        if (this.found_bar_codes.ContainsKey(code) && this.found_bar_codes.TryGetValue(code, out val)) {
+          string name = codes[code];
           fields.Add(name, val);
         }
       }

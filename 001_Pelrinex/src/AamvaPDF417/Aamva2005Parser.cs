@@ -46,7 +46,7 @@ namespace Pelrinex.AamvaPDF417 {
       fields.Add("SPEC", "AAMVA DL/ID 2005");
       this.source = scanned_text;
 
-      int temp = Debug.IndentLevel;
+      int indent = Debug.IndentLevel;
       try {
         Debug.IndentLevel++;
         ParseHeader();
@@ -60,27 +60,27 @@ namespace Pelrinex.AamvaPDF417 {
         ParseFields(optional, false);
         Debug.IndentLevel--;
 
-        var ttt = new AamvaCard(fields);
+        var card = new AamvaCard(fields);
         // Id is the MD5 of the raw scan, so the same barcode always gets the same Id.
-        ttt.Id = Card.ComputeHash(scanned_text);
-        return ttt;
+        card.Id = Card.ComputeHash(scanned_text);
+        return card;
       } catch (ParseError e) {
         Debug.WriteLine(e.Message);
         // Restores the indent level, since an exception skips the matching decrement.
-        Debug.IndentLevel = temp;
+        Debug.IndentLevel = indent;
         return null;
       } catch (Exception e) {
         Debug.WriteLine(e.ToString());
-        Debug.IndentLevel = temp;
+        Debug.IndentLevel = indent;
         return null;
       }
     }
 
     private void ParseFields(Dictionary<string, string> codes, bool mandatory) {
-      foreach (var kvp in codes.Keys) {
+      foreach (var code in codes.Keys) {
         string val;
-        if (this.found_bar_codes.ContainsKey(kvp) && this.found_bar_codes.TryGetValue(kvp, out val)) {
-          string name = codes[kvp];
+        if (this.found_bar_codes.ContainsKey(code) && this.found_bar_codes.TryGetValue(code, out val)) {
+          string name = codes[code];
           // Add throws on a name that is already present, and that ends the whole parse as null.
           fields.Add(name, val);
         }

@@ -89,13 +89,13 @@ namespace Pelrinex.AamvaPDF417
         }
 
         /// <summary>
-        /// header_length is the index where the directory starts. aamva_verision is the version
+        /// header_length is the index where the directory starts. aamva_version is the version
         /// number that ParseHeader requires in the header.
         /// </summary>
-        protected AamvaPDF417(int header_length, int aamva_verision)
+        protected AamvaPDF417(int header_length, int aamva_version)
         {
             this.header_length = header_length;
-            aamva_version_number = aamva_verision;
+            aamva_version_number = aamva_version;
         }
     }
 
