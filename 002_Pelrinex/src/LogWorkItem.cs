@@ -39,7 +39,7 @@ namespace Pelrinex
             // When logging is switched off, scans are neither looked up nor logged and LogUpdated
             // is not raised.
             if (!cfg.WriteToLog) return;
-            ClubCard card = sm.Find<ClubCard>(e.Data.Id) as ClubCard;
+            ClubCard card = sm.Find<ClubCard>(e.Data.Id);
             // Only cards that resolve to a ClubCard are logged; other card types fall through
             // silently.
             if (card != null)

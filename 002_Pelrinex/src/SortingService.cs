@@ -30,9 +30,9 @@ namespace Pelrinex
             // Any failure in a handler or in the pattern drops the scan without announcing a card.
             try
             {
-                // Input longer than 32 characters never counts as a club card, whatever the
-                // pattern matches.
-                if (str.Length <= 32 && Regex.Match(str, cfg.CardPattern).Success)
+                // Input longer than a card id (ID_SIZE characters) never counts as a club card,
+                // whatever the pattern matches.
+                if (str.Length <= ClubCardEntity.ID_SIZE && Regex.Match(str, cfg.CardPattern).Success)
                 {
                     CreateClubCard(this, args);
                     // Both branches announce the card as ClubCardCreated, so subscribers must

@@ -21,8 +21,7 @@ namespace Pelrinex.Data
             {
                 try
                 {
-                    IStorageManager dbStorage = new DbStorageManager(cfg.ConnectionStringTemplate);
-                    return dbStorage;
+                    return new DbStorageManager(cfg.ConnectionStringTemplate);
                 }
                 catch (DbStorageManager.InsufficientPrivelegesException e)
                 {

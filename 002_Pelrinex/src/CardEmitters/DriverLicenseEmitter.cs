@@ -25,7 +25,7 @@ namespace Pelrinex.CardEmitters
             {
                 clubCard = c;
                 clubCard.Created = DateTime.Now;
-                clubCard.SystemMessage = (string)Properties.Resources.CardNotFound;
+                clubCard.SystemMessage = Properties.Resources.CardNotFound;
                 clubCard.Active = true;
                 clubCard.LastAccess = DateTime.Now;
                 clubCard.Valid = false;
@@ -41,12 +41,12 @@ namespace Pelrinex.CardEmitters
                 if (clubCard.ExpirationDate != null && clubCard.ExpirationDate != DateTime.MinValue &&
                     clubCard.ExpirationDate < DateTime.Now)
                 {
-                    clubCard.SystemMessage = (string)Properties.Resources.CardExpired;
+                    clubCard.SystemMessage = Properties.Resources.CardExpired;
                     clubCard.SystemMessageColor = System.Drawing.Color.Firebrick;
                 }
                 else if (!clubCard.Active)
                 {
-                    clubCard.SystemMessage = (string)Properties.Resources.CardInactive;
+                    clubCard.SystemMessage = Properties.Resources.CardInactive;
                     clubCard.SystemMessageColor = System.Drawing.Color.OrangeRed;
 
                 }

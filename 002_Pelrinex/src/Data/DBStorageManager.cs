@@ -145,7 +145,7 @@ namespace Pelrinex.Data
                 if (type == typeof(ClubCard))
                 {
                     ClubCardEntity card = db.ClubCards.Single(c => c.Id == id);
-                    return (ClubCard) card.Card;
+                    return card.Card;
                 }
             }
             catch ( InvalidOperationException x )

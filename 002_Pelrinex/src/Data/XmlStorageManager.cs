@@ -283,8 +283,7 @@ namespace Pelrinex.Data
 
             foreach (ClubCardStorageDataSet.CardsLogRow logRow in logRows)
             {
-                ClubCardLogEntity row = new ClubCardLogRow(logRow);
-                yield return row;
+                yield return new ClubCardLogRow(logRow);
             }
         }
 
